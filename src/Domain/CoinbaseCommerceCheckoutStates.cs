@@ -10,6 +10,6 @@ internal static class CoinbaseCommerceCheckoutStates
     /// <summary>Whether Coinbase accepts a refund of a checkout in this status.</summary>
     public static bool IsRefundable(CoinbaseCommerceCheckoutStatus status) =>
         status is CoinbaseCommerceCheckoutStatus.Completed
-            or CoinbaseCommerceCheckoutStatus.Resolved
+            or CoinbaseCommerceCheckoutStatus.PartiallyRefunded
             or CoinbaseCommerceCheckoutStatus.Refunded;
 }

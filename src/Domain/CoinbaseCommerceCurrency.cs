@@ -1,19 +1,18 @@
 using System;
-using Hostpanel.Sdk.Plugins.Payment;
 
 namespace Renrelia.Hostpanel.Plugins.CoinbaseCommerce.Domain;
 
 /// <summary>
-/// One currency the connector accepts, by its alphabetic and numeric code. Internal, like every class in this assembly
-/// the platform never sees.
+/// One currency the connector accepts, by its alphabetic and numeric code and its ISO 4217 minor-unit digits. Internal,
+/// like every class in this assembly the platform never sees.
 /// </summary>
-internal sealed record CoinbaseCommerceCurrency(string Alpha, string Numeric)
+internal sealed record CoinbaseCommerceCurrency(string Alpha, string Numeric, int Exponent = 2)
 {
     /// <summary>
-    /// Converts a Coinbase Commerce fiat decimal into minor currency units through the shared SDK conversion. Returns
-    /// false when the text is empty, negative or cannot be converted, so there is no exact amount.
+    /// Converts a Coinbase Commerce fiat decimal into minor currency units through <see cref="CoinbaseCommerceAmounts"/>.
+    /// Returns false when the text is empty, negative or cannot be converted, so there is no exact amount.
     /// </summary>
-    public bool TryReadMinor(string text, out long amountMinor)
+    public bool TryReadMinor(string? text, out long amountMinor)
     {
         amountMinor = 0;
 
@@ -24,24 +23,8 @@ internal sealed record CoinbaseCommerceCurrency(string Alpha, string Numeric)
             return false;
         }
 
-        try
-        {
-            // The alphabetic code decides how many minor units the text scales to.
-            var minor = PluginMoney.ToMinorUnits(text, Alpha);
-
-            if (minor < 0)
-            {
-                return false;
-            }
-
-            amountMinor = minor;
-            return true;
-        }
-        catch (Exception exception) when (exception is FormatException or OverflowException)
-        {
-            // Only format and overflow failures become false; any other exception still
-            // propagates.
-            return false;
-        }
+        // The exponent decides how many minor units the text scales to; a sign, or a figure that
+        // is not exact at that precision, gives false.
+        return CoinbaseCommerceAmounts.TryParseMinor(text, this, out amountMinor);
     }
 }

@@ -6,4 +6,4 @@ namespace Renrelia.Hostpanel.Plugins.CoinbaseCommerce.Domain;
 /// The outcome of checking the saved keys against the gateway, with its detail. Internal, like every class in this
 /// assembly the platform never sees.
 /// </summary>
-internal sealed record CoinbaseCommerceKeyCheck(CoinbaseCommerceKeyCheckOutcome Outcome, string Detail);
+internal sealed record CoinbaseCommerceKeyCheck(CoinbaseCommerceKeyCheckOutcome Outcome, string? Detail = null);

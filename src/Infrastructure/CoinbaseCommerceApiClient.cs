@@ -129,7 +129,7 @@ internal sealed class CoinbaseCommerceApiClient : ICoinbaseCommerceApi
         string? reason,
         CancellationToken ct)
     {
-        var amount = PluginMoney.ToDecimalText(amountMinor, currency.Alpha);
+        var amount = CoinbaseCommerceAmounts.ToText(amountMinor, currency);
         var body = JsonSerializer.Serialize(
             new CoinbaseCommerceRefundRequestWire(amount, currency.Alpha, reason));
         const string operation = "refund checkout";

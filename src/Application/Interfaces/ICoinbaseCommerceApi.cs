@@ -35,9 +35,9 @@ internal interface ICoinbaseCommerceApi
         CancellationToken ct);
 
     /// <summary>
-    /// Deactivates a checkout so it takes no further payment, and returns it.
+    /// Deactivates a checkout so it takes no further payment, and returns it, or null when Coinbase refused or gave no usable answer.
     /// </summary>
-    Task<CoinbaseCommerceCheckout> DeactivateCheckoutAsync(string checkoutId, CancellationToken ct);
+    Task<CoinbaseCommerceCheckout?> DeactivateCheckoutAsync(string checkoutId, CancellationToken ct);
 
     /// <summary>
     /// Checks the saved API key against Coinbase.

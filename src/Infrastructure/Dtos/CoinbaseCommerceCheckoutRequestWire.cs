@@ -30,7 +30,7 @@ internal sealed record CoinbaseCommerceCheckoutRequestWire(
     /// a <c>DueAt</c> at or before <paramref name="now"/> yields an absent expiry.
     /// </summary>
     /// <remarks>
-    /// Pure — no I/O: the minor→major conversion lives in the shared SDK's <c>PluginMoney</c>.
+    /// Pure — no I/O: the minor→major conversion lives in <see cref="CoinbaseCommerceAmounts"/>.
     /// </remarks>
     public static CoinbaseCommerceCheckoutRequestWire For(
         PaymentInstruction instruction,
@@ -46,7 +46,7 @@ internal sealed record CoinbaseCommerceCheckoutRequestWire(
         // A null expiry is left out of the JSON entirely because of WhenWritingNull, rather than
         // being sent as null. A due time equal to now also counts as past.
         return new CoinbaseCommerceCheckoutRequestWire(
-            PluginMoney.ToDecimalText(instruction.AmountMinor, currency.Alpha),
+            CoinbaseCommerceAmounts.ToText(instruction.AmountMinor, currency),
             currency.Alpha,
             Truncate(description),
             new CoinbaseCommerceCheckoutMetadataWire(instruction.OrderNumber),
