@@ -5,9 +5,9 @@ public enum GatewayPaymentState { Pending, Success, Declined }
 
 public enum PaymentCancelOutcome { Cancelled, AlreadyCancelled, AlreadyConfirmed }
 
-public enum PluginArea { Admin, WebhookHandling }
+public enum PluginArea { WebhookHandling }
 
-public enum PluginRouteMethod { Get, Post }
+public enum PluginRouteMethod { Post }
 
 public enum PluginHealth { Healthy, Degraded, Disabled }
 
