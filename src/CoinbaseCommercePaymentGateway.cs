@@ -269,7 +269,7 @@ public sealed class CoinbaseCommercePaymentGateway
     // checkouts in.
     private CoinbaseCommerceCurrency ChargeCurrency(string? numeric)
     {
-        if (numeric is null)
+        if (numeric is null or NoCurrency)
         {
             return _settings.Currency();
         }

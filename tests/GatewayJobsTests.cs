@@ -32,6 +32,11 @@ public class GatewayJobsTests
 
         Assert.Matches("^[0-9a-f]{24}$", session.GatewayOrderId);
         Assert.Equal($"https://payments.coinbase.com/checkout/{session.GatewayOrderId}", session.PaymentUrl);
+
+        // A request that names no currency carries an empty string and is priced in the configured one.
+        var unnamed = (await _h.Gateway.CreatePaymentAsync(new(1000, "INV-2", "https://panel.example/return", ""), default)).GatewayOrderId;
+        _h.Coinbase.Pay(unnamed);
+        Assert.Equal("840", (await _h.Gateway.GetStatusAsync(unnamed, default)).CurrencyNumeric);
     }
 
     [Fact]
@@ -51,6 +56,7 @@ public class GatewayJobsTests
 
         Assert.Matches("^[0-9a-f]{24}$", await _h.RefundAsync(id, 500, "R-1", 0));
         Assert.Equal(1499, (await _h.Gateway.GetStatusAsync(id, default)).AmountMinor);
+        Assert.Matches("^[0-9a-f]{24}$", await _h.Gateway.RefundAsync(new(id, 500, "R-2", 500, ""), default));
     }
 
     [Fact]
