@@ -62,7 +62,7 @@ internal sealed class CoinbaseCommerceWebhooks(Microsoft.Extensions.Logging.ILog
             return Text(HttpStatusCode.RequestEntityTooLarge, TooLarge);
         }
 
-        string? signature = HeaderValue(call.Headers, "X-Webhook-Signature");
+        string? signature = HeaderValue(call.Headers, CoinbaseCommerceWebhookSignature.HeaderName);
         // The current time comes from the injected TimeProvider, so the check can be run against a
         // fixed clock.
         if (!CoinbaseCommerceWebhookSignature.IsAuthentic(secret, signature, call.Body.Span, time.GetUtcNow()))

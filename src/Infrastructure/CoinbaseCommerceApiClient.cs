@@ -90,7 +90,7 @@ internal sealed class CoinbaseCommerceApiClient : ICoinbaseCommerceApi
         var requestBody = CoinbaseCommerceCheckoutRequestWire
             .For(instruction, currency, _time.GetUtcNow());
         var body = JsonSerializer.Serialize(requestBody);
-        const string operation = "create checkout";
+        const string operation = CoinbaseCommerceOperations.CreateCheckout;
         var path = CoinbaseCommerceEndpoints.Checkouts(_mode);
 
         var text = await SendAsync(
@@ -102,7 +102,7 @@ internal sealed class CoinbaseCommerceApiClient : ICoinbaseCommerceApi
     public async Task<CoinbaseCommerceCheckout?> GetCheckoutAsync(
         string checkoutId, CancellationToken ct)
     {
-        const string operation = "get checkout";
+        const string operation = CoinbaseCommerceOperations.GetCheckout;
         var path = CoinbaseCommerceEndpoints.Checkout(_mode, checkoutId);
 
         try
@@ -132,7 +132,7 @@ internal sealed class CoinbaseCommerceApiClient : ICoinbaseCommerceApi
         var amount = CoinbaseCommerceAmounts.ToText(amountMinor, currency);
         var body = JsonSerializer.Serialize(
             new CoinbaseCommerceRefundRequestWire(amount, currency.Alpha, reason));
-        const string operation = "refund checkout";
+        const string operation = CoinbaseCommerceOperations.RefundCheckout;
         var path = CoinbaseCommerceEndpoints.Refund(_mode, checkoutId);
 
         var text = await SendAsync(
@@ -148,7 +148,7 @@ internal sealed class CoinbaseCommerceApiClient : ICoinbaseCommerceApi
     public async Task<CoinbaseCommerceCheckout?> DeactivateCheckoutAsync(
         string checkoutId, CancellationToken ct)
     {
-        const string operation = "deactivate checkout";
+        const string operation = CoinbaseCommerceOperations.DeactivateCheckout;
         var path = CoinbaseCommerceEndpoints.Deactivate(_mode, checkoutId);
 
         try
@@ -176,7 +176,7 @@ internal sealed class CoinbaseCommerceApiClient : ICoinbaseCommerceApi
         {
             // The body is discarded; only whether the request was answered matters.
             await SendAsync(
-                HttpMethod.Get, path, "check API key", jsonBody: null, idempotencyKey: null, ct);
+                HttpMethod.Get, path, CoinbaseCommerceOperations.CheckApiKey, jsonBody: null, idempotencyKey: null, ct);
 
             // A listing that answered at all is a credential Coinbase
             // Commerce accepted — whether or not it found any checkout.
@@ -223,7 +223,7 @@ internal sealed class CoinbaseCommerceApiClient : ICoinbaseCommerceApi
         // The token is signed for this method and path, so it is built per request and never set
         // on the shared HttpClient.
         request.Headers.Authorization = new AuthenticationHeaderValue(
-            BearerScheme, _signer.Sign(method, "business.coinbase.com", path));
+            BearerScheme, _signer.Sign(method, CoinbaseCommerceHosts.ApiHost, path));
 
         // Only create and refund pass a key; reads and deactivation send no idempotency header.
         if (idempotencyKey is not null)
@@ -388,7 +388,7 @@ internal sealed class CoinbaseCommerceApiClient : ICoinbaseCommerceApi
         HttpStatusCode status, string? errorType) => (int)status switch
         {
             >= 500 => CoinbaseCommerceFailureKind.ServerError,
-            404 when errorType == "not_found"
+            404 when errorType == CoinbaseCommerceErrorCodes.NotFound
                 => CoinbaseCommerceFailureKind.NotFound,
             429 => CoinbaseCommerceFailureKind.RateLimited,
             _ => CoinbaseCommerceFailureKind.Refused,
