@@ -16,7 +16,7 @@ internal sealed class CoinbaseCommerceRefunds(
     ICoinbaseCommerceApi client,
     CoinbaseCommerceModeCheck modeCheck,
     CoinbaseCommerceCurrency currency,
-    Microsoft.Extensions.Logging.ILogger logger)
+    ILogger logger)
 {
     private const string NotTheCheckout = "the answer is not for the checkout that was asked for";
 

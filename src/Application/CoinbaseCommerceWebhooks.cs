@@ -13,7 +13,7 @@ using Microsoft.Extensions.Logging;
 /// the webhook's secret, and only then read for the checkout it is about. A call that does not pass is turned away without detail
 /// about why. A call that passes only asks the host to re-read the checkout it names.
 /// </summary>
-internal sealed class CoinbaseCommerceWebhooks(Microsoft.Extensions.Logging.ILogger logger, TimeProvider time)
+internal sealed class CoinbaseCommerceWebhooks(ILogger logger, TimeProvider time)
 {
     /// <summary>The route the plugin declares for this call.</summary>
     public const string Route = "/webhook";

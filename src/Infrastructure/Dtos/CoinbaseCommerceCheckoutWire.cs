@@ -21,7 +21,7 @@ internal sealed record CoinbaseCommerceCheckoutWire(
     /// </summary>
     public CoinbaseCommerceCheckout ToDomain() =>
         new(
-            Id!,
+            Id,
             Url,
             Status,
             FiatAmount,
