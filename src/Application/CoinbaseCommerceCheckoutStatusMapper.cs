@@ -82,7 +82,7 @@ internal static class CoinbaseCommerceCheckoutStatusMapper
         CoinbaseCommerceCheckoutStatus status,
         ILogger logger)
     {
-        var state = status.ToString();
+        var label = status.ToString();
         var currency = CoinbaseCommerceCurrencies.FromAlpha(checkout.FiatCurrency);
         // This stays 0 for Completed, so a completed checkout reports its full original amount.
         long refundedMinor = 0;
@@ -100,14 +100,14 @@ internal static class CoinbaseCommerceCheckoutStatusMapper
         {
             logger.LogWarning(
                 "Coinbase Commerce checkout {CheckoutId} reads {Status} but its currency or amounts do not check out, so it is reported as pending",
-                checkout.Id, state);
+                checkout.Id, label);
 
-            return new(GatewayPaymentState.Pending, null, state, null, null, null);
+            return new(GatewayPaymentState.Pending, null, label, null, null, null);
         }
 
         // The settled amount is the charge amount less what was already returned.
         return new(
-            GatewayPaymentState.Success, checkout.Id, state,
+            GatewayPaymentState.Success, checkout.Id, label,
             originalMinor - refundedMinor, currency.Numeric, null);
     }
 }

@@ -24,6 +24,6 @@ internal sealed record CoinbaseCommerceCheckout(
         return false;
     }
 
-    /// <summary>Whether this checkout is the one a caller chose to refund.</summary>
+    /// <summary>Whether this checkout is the one a caller asked for.</summary>
     public bool IsFor(string requestedId) => string.Equals(Id, requestedId, StringComparison.Ordinal);
 }

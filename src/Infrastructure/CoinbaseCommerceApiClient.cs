@@ -241,14 +241,14 @@ internal sealed class CoinbaseCommerceApiClient : ICoinbaseCommerceApi
         // No retry here: a Coinbase Commerce REST business answer is
         // final. The round trip and the body read are each bounded by
         // the request timeout.
-        HttpStatusCode? refusedStatus = null;
+        HttpStatusCode? responseStatus = null;
         try
         {
             using var response = await _pluginHttp.SendAsync(
                 _http, request, RequestTimeout, ct);
             // Captured as soon as a response exists, so a later host-check or size fault still
             // reports the status. It stays null when the fault comes before any response.
-            refusedStatus = response.StatusCode;
+            responseStatus = response.StatusCode;
             // The final host is checked before the body is read, so a body from a redirected host
             // is never decoded.
             PluginHttp.EnsureFinalHost(response, address);
@@ -268,7 +268,7 @@ internal sealed class CoinbaseCommerceApiClient : ICoinbaseCommerceApi
         }
         catch (PluginHttpException fault)
         {
-            throw Translate(fault, operation, refusedStatus);
+            throw Translate(fault, operation, responseStatus);
         }
     }
 
@@ -279,12 +279,12 @@ internal sealed class CoinbaseCommerceApiClient : ICoinbaseCommerceApi
     private CoinbaseCommerceApiException Translate(
         PluginHttpException fault,
         string operation,
-        HttpStatusCode? refusedStatus) => fault.Fault switch
+        HttpStatusCode? responseStatus) => fault.Fault switch
         {
             PluginHttpFault.TooLarge =>
-                new CoinbaseCommerceApiException(operation, CoinbaseCommerceFailureKind.TooLarge, refusedStatus),
+                new CoinbaseCommerceApiException(operation, CoinbaseCommerceFailureKind.TooLarge, responseStatus),
             PluginHttpFault.UnexpectedResponseSource =>
-                UnexpectedHost(operation, refusedStatus),
+                UnexpectedHost(operation, responseStatus),
             PluginHttpFault.Timeout =>
                 Timeout(operation),
             _ =>
